@@ -54,7 +54,12 @@ namespace GDUploadExec
         /// </summary>
         public const string AUTH_URL = "https://accounts.google.com/o/oauth2/auth";
         public const string APPROVAL_URL = "https://accounts.google.com/o/oauth2/approval";
-        public const string TOKEN_URL = "https://www.googleapis.com/oauth2/v3/token";
+        /// <summary>
+        /// Google's API server, from the GoogleApiUrl setting. The token URL and the Drive
+        /// service's address are formed from it.
+        /// </summary>
+        public static readonly string API_URL = ConfigurationManager.AppSettings[GDUploadMain.CONFIG_APIURL] ?? "https://www.googleapis.com";
+        public static readonly string TOKEN_URL = API_URL + "/oauth2/v3/token";
 
         public class ModalWindow : IWin32Window
         {

@@ -491,6 +491,12 @@ namespace GDUploadExec
 
         private void GDUploadExec_Shown(object sender, EventArgs e)
         {
+            // Application.Exit in Load has closed and disposed the form already. Windows then
+            // raises no Shown; Mono still does, and nothing is left to upload.
+            if (this.IsDisposed)
+            {
+                return;
+            }
             UploadExec();
         }
 
@@ -974,7 +980,7 @@ ErrorFile=xxxx
             };
             UserCredential credential = new UserCredential(
                 new GoogleAuthorizationCodeFlow(
-                 new GoogleAuthorizationCodeFlow.Initializer
+                 new TokenServerInitializer
                  {
                      ClientSecrets = credentialInfo
                  }),
@@ -985,6 +991,7 @@ ErrorFile=xxxx
             {
                 HttpClientInitializer = credential,
                 ApplicationName = this.appname,
+                BaseUri = GDOAuth.API_URL + "/drive/v2/",
             });
 
             //file upload task
@@ -1131,6 +1138,18 @@ ErrorFile=xxxx
             finally
             {
                 if (lockTaken) Monitor.Exit(this.flag);
+            }
+        }
+
+        /// <summary>
+        /// Google's flow settings with the token server of the GoogleApiUrl setting, the same
+        /// TOKEN_URL that sign-in uses. The library lets only a subclass set it.
+        /// </summary>
+        private class TokenServerInitializer : GoogleAuthorizationCodeFlow.Initializer
+        {
+            internal TokenServerInitializer()
+                : base(GoogleAuthConsts.OidcAuthorizationUrl, GDOAuth.TOKEN_URL, GoogleAuthConsts.RevokeTokenUrl)
+            {
             }
         }
 

@@ -34,6 +34,7 @@ namespace GDUploadExec
         public const string CONFIG_LOGSIZE = "LogSize";
         public const string CONFIG_LOGLEVEL = "LogLevel";
         public const string CONFIG_LOGINTVL = "LogIntvl";
+        public const string CONFIG_APIURL = "GoogleApiUrl";
         public const int CHUNKSIZE_DEFAULT = 512;
         public const int CHUNKSIZE_MINIMUM = 256;
         public const int CHUNKSIZE_MAXIMAM = 102400;
@@ -138,6 +139,9 @@ namespace GDUploadExec
                 // Any exception that escapes ends with 0x010000FF.
                 Environment.ExitCode = CODE_ERROR_INTERNAL | CODE_SUB_INTERNAL_ETC;
             }
+            // Also ends an upload worker still waiting on the closed dialog. Windows does that
+            // when Main returns; Mono waits for it.
+            Environment.Exit(Environment.ExitCode);
         }
     }
 }
