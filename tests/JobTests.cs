@@ -71,6 +71,12 @@ namespace GDUploadExec.Tests
             get { return File.ReadAllText(Path.Combine(Dir, "GDUploadExec.log")); }
         }
 
+        // The result code that the program logged last, e.g. "END   GDUploadExec 0x00000000".
+        public string End
+        {
+            get { return Regex.Matches(Log, "END   \\w+ 0x[0-9A-F]{8}").Cast<Match>().Last().Value; }
+        }
+
         public void Dispose()
         {
             server.Kill();
@@ -110,7 +116,7 @@ namespace GDUploadExec.Tests
                 ws.Start("xdotool", "mousemove", "--window", window, "100", "179", "click", "1").WaitForExit();
                 Workspace.Finish(run);
 
-                Assert.Contains("END   GDUploadExec 0x00000000", ws.Log);
+                Assert.Equal("END   GDUploadExec 0x00000000", ws.End);
                 Assert.Equal(File.ReadAllBytes(first), File.ReadAllBytes(Path.Combine(ws.Drive, "first scan.pdf")));
                 Assert.Equal(File.ReadAllBytes(second), File.ReadAllBytes(Path.Combine(ws.Drive, "second.pdf")));
                 Assert.True(File.GetLastWriteTimeUtc(Path.Combine(ws.Drive, "first scan.pdf")) <= File.GetLastWriteTimeUtc(Path.Combine(ws.Drive, "second.pdf")));
@@ -123,10 +129,10 @@ namespace GDUploadExec.Tests
             using (var ws = new Workspace())
             {
                 string missing = Path.Combine(ws.Dir, "missing.pdf");
-                string list = ListFile(ws, missing);
+                string list = ListFile(ws, Pdf(ws, "scan.pdf", 1000), missing);
                 Workspace.Finish(ws.Start("mono", ws.Exe, Workspace.KnownToken, list, "0409", "0"));
 
-                Assert.Contains("END   GDUploadExec 0x01030000", ws.Log);
+                Assert.Equal("END   GDUploadExec 0x01030000", ws.End);
                 Assert.EndsWith("[OUTPUTINFO]\nErrorFile=" + missing + "\n", File.ReadAllText(list).Replace("\r", ""));
                 Assert.Empty(Directory.GetFiles(ws.Drive));
             }
@@ -141,7 +147,7 @@ namespace GDUploadExec.Tests
                 string list = ListFile(ws, pdf);
                 Workspace.Finish(ws.Start("mono", ws.Exe, "unknown-token", list, "0409", "0"));
 
-                Assert.Contains("END   GDUploadExec 0x02000191", ws.Log);
+                Assert.Equal("END   GDUploadExec 0x02000191", ws.End);
                 Assert.EndsWith("[OUTPUTINFO]\nErrorFile=" + pdf + "\n", File.ReadAllText(list).Replace("\r", ""));
                 Assert.Empty(Directory.GetFiles(ws.Drive));
             }
@@ -183,7 +189,7 @@ namespace GDUploadExec.Tests
                 string output = Workspace.Finish(host);
                 close.WaitForExit();
 
-                Assert.Contains("END   GDOAuth 0x00010000", ws.Log);
+                Assert.Equal("END   GDOAuth 0x00010000", ws.End);
                 Assert.Contains("finish flag: TRUE", output);
                 Assert.Contains("token: \n", output.Replace("\r", ""));
             }
