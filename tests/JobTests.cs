@@ -61,9 +61,13 @@ namespace GDUploadExec.Tests
 
         public static string Finish(Process process)
         {
-            string output = process.StandardOutput.ReadToEnd();
-            Assert.True(process.WaitForExit(60000), "the program did not end");
-            return output;
+            bool ended = process.WaitForExit(60000);
+            if (!ended)
+            {
+                process.Kill();
+            }
+            Assert.True(ended, "the program did not end");
+            return process.StandardOutput.ReadToEnd();
         }
 
         public string Log
@@ -112,7 +116,7 @@ namespace GDUploadExec.Tests
                 string second = Pdf(ws, "second.pdf", 5000);
                 Process run = ws.Start("mono", ws.Exe, Workspace.KnownToken, ListFile(ws, first, second), "0409", "0");
                 // Ticks "Close this window when saving is done" so that the run ends by itself.
-                string window = ws.Start("xdotool", "search", "--sync", "--name", Workspace.Title).StandardOutput.ReadLine();
+                string window = ws.Start("xdotool", "search", "--sync", "--onlyvisible", "--name", Workspace.Title).StandardOutput.ReadLine();
                 ws.Start("xdotool", "mousemove", "--window", window, "100", "179", "click", "1").WaitForExit();
                 Workspace.Finish(run);
 
