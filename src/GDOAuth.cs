@@ -452,10 +452,9 @@ namespace GDUploadExec
         /// </summary>
         private void SetMultilingualResource()
         {
-            // Only the length is checked against "0409". "en" falls back to English. A null
-            // langstr, left when no argument was given, throws here, and GDOAuth_Load records an
-            // internal error.
-            if (this.langstr.Length != LANG_ENG.Length)
+            // Only the length is checked against "0409". "en" falls back to English, and so does
+            // a null langstr, left when no argument was given.
+            if (this.langstr == null || this.langstr.Length != LANG_ENG.Length)
             {
                 this.langstr = LANG_ENG;
                 this.log.writeWarning("Langstr is unexpected value");

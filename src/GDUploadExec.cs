@@ -1055,6 +1055,8 @@ ErrorFile=xxxx
                 log.writeTrace("Closing the stream. ");
 
                 uploadStream.Dispose();
+                service.Dispose();
+                credential.Flow.Dispose();
 
                 log.writeTrace("The stream was closed.");
             });

@@ -20,10 +20,11 @@ namespace GDUploadExec
                 RegistryKey rk = Registry.LocalMachine.OpenSubKey(inRegKey, false);
                 if (rk != null)
                 {
-                    // The cast throws if the stored value is not an int. The catch below then
-                    // returns defValue.
-                    rs = (int)rk.GetValue(inRegName, defValue);
+                    // The key is closed before the cast, which throws if the stored value is not
+                    // an int. The catch below then returns defValue.
+                    object value = rk.GetValue(inRegName, defValue);
                     rk.Close();
+                    rs = (int)value;
                 }
                 return rs;
             }
