@@ -57,7 +57,7 @@ namespace GDUploadExec
                 if (gae.HttpStatusCode == 0)
                 {
                     // proably no network connection
-                    rc = 0x02000000;
+                    rc = GDUploadMain.CODE_ERROR_CL_REQUEST;
                     log.writeError("msg=" + gae.Message);
                     return rc;
                 }
@@ -67,45 +67,45 @@ namespace GDUploadExec
                     // The HTTP status is added to the base. Example: 0x02000000 + 403 (0x193) =
                     // 0x02000193.
                     case HttpStatusCode.Forbidden:
-                        rc = 0x02000000;
+                        rc = GDUploadMain.CODE_ERROR_CL_REQUEST;
                         rc += (int)gae.HttpStatusCode;
                         log.writeError(gae.Message);
                         break;
                     case HttpStatusCode.BadRequest:
                         // Example: 0x02020000 + 400 (0x190) = 0x02020190.
-                        rc = 0x02020000;
+                        rc = GDUploadMain.CODE_ERROR_SV_DISKFULL;
                         rc += (int)gae.HttpStatusCode;
                         log.writeError(gae.Message);
                         break;
                     case HttpStatusCode.ServiceUnavailable:
                         // Fixed code. Its low part 0x1F7 equals 503, the ServiceUnavailable value.
-                        rc = 0x020301F7;
+                        rc = GDUploadMain.CODE_ERROR_SV_SERVICE;
                         log.writeError(gae.Message);
                         break;
                     case HttpStatusCode.RequestTimeout:
                     case HttpStatusCode.ProxyAuthenticationRequired:
                         // Example for timeout: 0x02100000 + 408 (0x198) = 0x02100198. Statuses of
                         // 500 and above in the default branch share this base.
-                        rc = 0x02100000;
+                        rc = GDUploadMain.CODE_ERROR_SV_REQUEST;
                         rc += (int)gae.HttpStatusCode;
                         log.writeError(gae.Message);
                         break;
                     default:
                         if ((int)gae.HttpStatusCode >= 500)
                         {
-                            rc = 0x02100000;
+                            rc = GDUploadMain.CODE_ERROR_SV_REQUEST;
                             rc += (int)gae.HttpStatusCode;
                             log.writeError(gae.Message);
                         }
                         else if ((int)gae.HttpStatusCode >= 400)
                         {
-                            rc = 0x02000000;
+                            rc = GDUploadMain.CODE_ERROR_CL_REQUEST;
                             rc += (int)gae.HttpStatusCode;
                             log.writeError(gae.Message);
                         }
                         else
                         {
-                            rc = 0x02000000;
+                            rc = GDUploadMain.CODE_ERROR_CL_REQUEST;
                             rc += (int)gae.HttpStatusCode;
                             log.writeError(gae.Message);
                             log.writeError("other WebException: " + gae.HttpStatusCode);
@@ -126,7 +126,7 @@ namespace GDUploadExec
                     if (we.Status == WebExceptionStatus.RequestCanceled)
                     {
                         // 0x02100000 + 0xFF = 0x021000FF.
-                        rc = 0x02100000;
+                        rc = GDUploadMain.CODE_ERROR_SV_REQUEST;
                         rc += 0xFF;
                         log.writeError(we.Message);
                         log.writeError("Type = " + e.InnerException.GetType().ToString());
@@ -141,16 +141,16 @@ namespace GDUploadExec
                 {
                     if (this.IsGuestAccount(log) == true)
                     {
-                        rc = 0x01050000;    // AppSetting error + Guest account
+                        rc = GDUploadMain.CODE_ERROR_GUESTACCOUNT;    // AppSetting error + Guest account
                     }
                     else
                     {
-                        rc = 0x010000FF;    // AppSeting error
+                        rc = GDUploadMain.CODE_ERROR_INTERNAL | GDUploadMain.CODE_SUB_INTERNAL_ETC;    // AppSeting error
                     }
                 }
                 else
                 {
-                    rc = 0x010000FF;    // AppSeting error
+                    rc = GDUploadMain.CODE_ERROR_INTERNAL | GDUploadMain.CODE_SUB_INTERNAL_ETC;    // AppSeting error
                 }
                 log.writeError(((ConfigurationErrorsException)e).Message);
                 return rc;
@@ -177,7 +177,7 @@ namespace GDUploadExec
                     case WebExceptionStatus.ProxyNameResolutionFailure:
                     case WebExceptionStatus.Timeout:
                     case WebExceptionStatus.RequestProhibitedByProxy:
-                        rc = 0x02010000;
+                        rc = GDUploadMain.CODE_ERROR_CL_NETWORK;
                         log.writeError("Status=" + we.Status + "msg=" + we.Message);
                         break;
 
@@ -190,12 +190,12 @@ namespace GDUploadExec
                                 {
                                     // During sign-in, a 403 is logged as a warning and returns
                                     // 0x00020000. The HTTP status is not added.
-                                    rc = 0x00020000;
+                                    rc = GDUploadMain.CODE_ERROR_LOGIN;
                                     log.writeWarning("authentication error");
                                 }
                                 else
                                 {
-                                    rc = 0x02000000;
+                                    rc = GDUploadMain.CODE_ERROR_CL_REQUEST;
                                     rc += (int)errResp.StatusCode;
                                     log.writeError(we.Message);
                                 }
@@ -205,43 +205,43 @@ namespace GDUploadExec
                                 // uses 0x02000000. Either way 400 is added.
                                 if (funcMode == FuncModeUpload)
                                 {
-                                    rc = 0x02020000;
+                                    rc = GDUploadMain.CODE_ERROR_SV_DISKFULL;
                                     rc += (int)errResp.StatusCode;
                                     log.writeError(we.Message);
                                 }
                                 else
                                 {
-                                    rc = 0x02000000;
+                                    rc = GDUploadMain.CODE_ERROR_CL_REQUEST;
                                     rc += (int)errResp.StatusCode;
                                     log.writeError(we.Message);
                                 }
                                 break;
                             case HttpStatusCode.ServiceUnavailable:
-                                rc = 0x020301F7;
+                                rc = GDUploadMain.CODE_ERROR_SV_SERVICE;
                                 log.writeError(we.Message);
                                 break;
                             case HttpStatusCode.RequestTimeout:
                             case HttpStatusCode.ProxyAuthenticationRequired:
-                                rc = 0x02100000;
+                                rc = GDUploadMain.CODE_ERROR_SV_REQUEST;
                                 rc += (int)errResp.StatusCode;
                                 log.writeError(we.Message);
                                 break;
                             default:
                                 if ((int)errResp.StatusCode >= 500)
                                 {
-                                    rc = 0x02100000;
+                                    rc = GDUploadMain.CODE_ERROR_SV_REQUEST;
                                     rc += (int)errResp.StatusCode;
                                     log.writeError(we.Message);
                                 }
                                 else if ((int)errResp.StatusCode >= 400)
                                 {
-                                    rc = 0x02000000;
+                                    rc = GDUploadMain.CODE_ERROR_CL_REQUEST;
                                     rc += (int)errResp.StatusCode;
                                     log.writeError(we.Message);
                                 }
                                 else
                                 {
-                                    rc = 0x02000000;
+                                    rc = GDUploadMain.CODE_ERROR_CL_REQUEST;
                                     rc += (int)errResp.StatusCode;
                                     log.writeError(we.Message);
                                     log.writeError("other WebException: " + errResp.StatusCode);
@@ -252,39 +252,39 @@ namespace GDUploadExec
 
                     // Any other status gets the bare base code, with no HTTP status added.
                     default:
-                        rc = 0x02000000;
+                        rc = GDUploadMain.CODE_ERROR_CL_REQUEST;
                         log.writeError("Status=" + we.Status + "msg=" + we.Message);
                         break;
                 }
             }
             else if (br is OutOfMemoryException)
             {
-                rc = 0x01010000;
+                rc = GDUploadMain.CODE_ERROR_MEMORY;
                 log.writeError(br.Message);
             }
             else if (br is SocketException)
             {
                 SocketException se = (SocketException)br;
-                rc = 0x02010000;
+                rc = GDUploadMain.CODE_ERROR_CL_NETWORK;
                 log.writeError(se.Message);
                 log.writeError("SocketErrorCode=" + se.ErrorCode);
             }
             else if (br is AuthenticationException || br is InvalidCredentialException)
             {
-                rc = 0x02010000;
+                rc = GDUploadMain.CODE_ERROR_CL_NETWORK;
                 log.writeError(br.Message);
                 log.writeError("Type = " + br.GetType().ToString());
             }
             else if (br is FileLoadException)
             {
-                rc = 0x01060000;
+                rc = GDUploadMain.CODE_ERROR_LOAD_ASSEMBLY;
                 log.writeError(br.Message);
                 log.writeError("Type = " + br.GetType().ToString());
                 log.writeError("File load failed. Filename=" + ((FileLoadException)br).FileName);
             }
             else
             {
-                rc = 0x010000FF;
+                rc = GDUploadMain.CODE_ERROR_INTERNAL | GDUploadMain.CODE_SUB_INTERNAL_ETC;
                 log.writeError(br.Message);
                 log.writeError("Type = " + br.GetType().ToString());
             }

@@ -307,7 +307,7 @@ namespace GDUploadExec
             if (this.filelistpath == null)
             {
                 this.log.writeError("filelistpath is null");
-                rtn = 0x1000001;
+                rtn = GDUploadMain.CODE_ERROR_INTERNAL | GDUploadMain.CODE_SUB_INTERNAL_PARAMETA;
                 Application.Exit();
                 return;
             }
@@ -337,7 +337,7 @@ namespace GDUploadExec
                             catch (FileNotFoundException ex)
                             {
                                 this.log.writeError(ex.Message);
-                                rtn = 0x1030000;
+                                rtn = GDUploadMain.CODE_ERROR_NOFILE;
                                 // The reader must release the list file before writeErrorFile
                                 // appends to that same file.
                                 sr.Close();
@@ -348,7 +348,7 @@ namespace GDUploadExec
                             catch (UnauthorizedAccessException ex)
                             {
                                 this.log.writeError(ex.Message);
-                                rtn = 0x1020000;
+                                rtn = GDUploadMain.CODE_ERROR_FILE_AUTH;
                                 sr.Close();
                                 writeErrorFile(itemdata);
                                 Application.Exit();
@@ -357,7 +357,7 @@ namespace GDUploadExec
                             catch (System.Security.SecurityException ex)
                             {
                                 this.log.writeError(ex.Message);
-                                rtn = 0x1020000;
+                                rtn = GDUploadMain.CODE_ERROR_FILE_AUTH;
                                 sr.Close();
                                 writeErrorFile(itemdata);
                                 Application.Exit();
@@ -379,7 +379,7 @@ namespace GDUploadExec
                 if (this.datarow.Count == 0)
                 {
                     this.log.writeError("Upload file is not found. path=" + this.filelistpath);
-                    rtn = 0x1000002;
+                    rtn = GDUploadMain.CODE_ERROR_INTERNAL | GDUploadMain.CODE_SUB_INTERNAL_FILELIST;
                     Application.Exit();
                     return;
                 }
@@ -389,14 +389,14 @@ namespace GDUploadExec
             catch (OutOfMemoryException ex)
             {
                 this.log.writeError(ex.Message);
-                rtn = 0x1010000;
+                rtn = GDUploadMain.CODE_ERROR_MEMORY;
                 Application.Exit();
             }
             catch (Exception ex)
             {
                 this.log.writeError(ex.Message);
                 this.log.writeError("Type = " + ex.GetType().ToString());
-                rtn = 0x1000002;
+                rtn = GDUploadMain.CODE_ERROR_INTERNAL | GDUploadMain.CODE_SUB_INTERNAL_FILELIST;
                 Application.Exit();
             }
 
@@ -516,7 +516,7 @@ namespace GDUploadExec
                 this.log.writeError(ex.Message);
                 this.log.writeError("Type = " + ex.GetType().ToString());
                 this.log.writeError("File load failed. Filename=" + ex.FileName);
-                rtn = 0x1060000;
+                rtn = GDUploadMain.CODE_ERROR_LOAD_ASSEMBLY;
                 Application.Exit();
                 return;
             }
@@ -524,7 +524,7 @@ namespace GDUploadExec
             {
                 this.log.writeError(ex.Message);
                 this.log.writeError("Type = " + ex.GetType().ToString());
-                rtn = 0x10000ff;
+                rtn = GDUploadMain.CODE_ERROR_INTERNAL | GDUploadMain.CODE_SUB_INTERNAL_ETC;
                 Application.Exit();
                 return;
             }
@@ -593,7 +593,7 @@ namespace GDUploadExec
                     }
                     catch { 
                         if (rtn == 0){
-                            rtn = 0x10000ff;              //STILL_ACTIVE以外をセット
+                            rtn = GDUploadMain.CODE_ERROR_INTERNAL | GDUploadMain.CODE_SUB_INTERNAL_ETC;              //STILL_ACTIVE以外をセット
                         }
                     }
                 }
@@ -604,13 +604,13 @@ namespace GDUploadExec
                         this.log.writeError("Upload failed for unknown reason ");
                         writeErrorFile(us.Row.datapath);
 
-                        rtn = 0x10000ff;              //STILL_ACTIVE以外をセット
+                        rtn = GDUploadMain.CODE_ERROR_INTERNAL | GDUploadMain.CODE_SUB_INTERNAL_ETC;              //STILL_ACTIVE以外をセット
                     }
                     catch
                     {
                         if (rtn == 0)
                         {
-                            rtn = 0x10000ff;              //STILL_ACTIVE以外をセット
+                            rtn = GDUploadMain.CODE_ERROR_INTERNAL | GDUploadMain.CODE_SUB_INTERNAL_ETC;              //STILL_ACTIVE以外をセット
                         }
                     }
                 }
@@ -704,7 +704,7 @@ namespace GDUploadExec
                 this.log.writeError(ex.Message);
                 this.log.writeError("Type = " + ex.GetType().ToString());
 
-                rtn = 0x10000ff;             //STILL_ACTIVE以外をセット
+                rtn = GDUploadMain.CODE_ERROR_INTERNAL | GDUploadMain.CODE_SUB_INTERNAL_ETC;             //STILL_ACTIVE以外をセット
                 Application.Exit();
                 return;
             }
@@ -726,7 +726,7 @@ namespace GDUploadExec
                 this.log.writeError(ex.Message);
                 this.log.writeError("Type = " + ex.GetType().ToString());
 
-                rtn = 0x10000ff;             //STILL_ACTIVE以外をセット
+                rtn = GDUploadMain.CODE_ERROR_INTERNAL | GDUploadMain.CODE_SUB_INTERNAL_ETC;             //STILL_ACTIVE以外をセット
                 Application.Exit();
                 return;
             }
@@ -799,13 +799,13 @@ namespace GDUploadExec
                 }
                 // rtn is set only after the queue has been cancelled. If cancelling throws, the
                 // catch sets a different code.
-                rtn = (int)0x010000;       //RET_CANCELF_CLEAN
+                rtn = GDUploadMain.CODE_CANCEL;
             }
             catch (Exception ex)
             {
                 this.log.writeError(ex.Message);
                 this.log.writeError("Type = " + ex.GetType().ToString());
-                rtn = 0x10000ff;           //STILL_ACTIVE以外をセット
+                rtn = GDUploadMain.CODE_ERROR_INTERNAL | GDUploadMain.CODE_SUB_INTERNAL_ETC;           //STILL_ACTIVE以外をセット
             }
         }
 
@@ -839,24 +839,24 @@ namespace GDUploadExec
                         {
                             this.log.writeError(ex.Message);
                             this.log.writeError("Type = " + ex.GetType().ToString());
-                            rtn = 0x10000ff;           //STILL_ACTIVE以外をセット
+                            rtn = GDUploadMain.CODE_ERROR_INTERNAL | GDUploadMain.CODE_SUB_INTERNAL_ETC;           //STILL_ACTIVE以外をセット
                         }
                         break;
                 }
             }
             else if (e.CloseReason == CloseReason.TaskManagerClosing)
             {
-                rtn = 0x1040000;
+                rtn = GDUploadMain.CODE_ERROR_FORCE;
                 this.log.writeError("Task Manager is going to terminate an application.");
             }
             else if (e.CloseReason == CloseReason.WindowsShutDown)
             {
-                rtn = 0x1040000;
+                rtn = GDUploadMain.CODE_ERROR_FORCE;
                 this.log.writeError("Windows is going to do Shutdown.");
             }
             else if (e.CloseReason == CloseReason.FormOwnerClosing)
             {
-                rtn = 0x1040000;
+                rtn = GDUploadMain.CODE_ERROR_FORCE;
                 this.log.writeError("Closed by Form Owner closing.");
             }
             else if (e.CloseReason == CloseReason.ApplicationExitCall)
@@ -875,7 +875,7 @@ namespace GDUploadExec
                     {
                         this.log.writeError(ex.Message);
                         this.log.writeError("Type = " + ex.GetType().ToString());
-                        rtn = 0x10000ff;           //STILL_ACTIVE以外をセット
+                        rtn = GDUploadMain.CODE_ERROR_INTERNAL | GDUploadMain.CODE_SUB_INTERNAL_ETC;           //STILL_ACTIVE以外をセット
                     }
                 }
                 this.log.writeInformation("Formclosing ApplicationExitCall");
@@ -945,7 +945,7 @@ ErrorFile=xxxx
             else
             {
                 this.log.writeError("It is extension of non-support. " + extention);
-                this.rtn = 0x1000002;
+                this.rtn = GDUploadMain.CODE_ERROR_INTERNAL | GDUploadMain.CODE_SUB_INTERNAL_FILELIST;
                 Application.Exit();
             }
             return contentstype;
@@ -999,7 +999,7 @@ ErrorFile=xxxx
             if (extention != GDUploadExec.EXTENTION_PDF)
             {
                 this.log.writeError("It is extension of non-support. " + extention);
-                this.rtn = 0x1000002;
+                this.rtn = GDUploadMain.CODE_ERROR_INTERNAL | GDUploadMain.CODE_SUB_INTERNAL_FILELIST;
                 Application.Exit();
                 return false;
             }
