@@ -243,7 +243,7 @@ namespace GDUploadExec
             // while it is still CODE_NORMAL.
             this.rtn = GDUploadMain.CODE_NORMAL;
             this.ownerHandle = IntPtr.Zero;
-            this.loglevel = 1;
+            this.loglevel = LOG.LOG_LEVEL_ERROR;
             this.isAuthCancel = false;
             this.isApprovalFinish = false;
            
@@ -260,7 +260,7 @@ namespace GDUploadExec
             // A registry value of 1 forces level 3 whatever LogLevel the config holds.
             if (Utility.getLocalRegKeyValueInt(GDUploadMain.REG_KEY_LOG_LEVEL, GDUploadMain.REG_NAME_LOG_LEVEL, 0) == 1)
             {
-                this.log.setLevel(3);
+                this.log.setLevel(LOG.LOG_LEVEL_INFORMATION);
             }
             else
             {
@@ -520,7 +520,7 @@ namespace GDUploadExec
 			}
 			catch
 			{
-				this.loglevel = 1;
+				this.loglevel = LOG.LOG_LEVEL_ERROR;
 				this.log?.writeWarning("can not get loglevel");
 			}
 

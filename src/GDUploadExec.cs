@@ -114,13 +114,13 @@ namespace GDUploadExec
             //initial value
             this.rtn = 0;
             this.ownerHandle = (IntPtr)0;
-            this.ChunkSize = 512;
+            this.ChunkSize = GDUploadMain.CHUNKSIZE_DEFAULT;
             this.MaxQueue = 1;
             this.totalFileNumber = 0;   //initialize is 0 because of check file existance in shown event
             this.fileNumber = 1;
             this.totalFileSize = 0L;
             this.baseFileSize = 0L;
-            this.loglevel = 1;
+            this.loglevel = LOG.LOG_LEVEL_ERROR;
             this.uploadStatus = 0;
             this.form_11 = "";
             this.form_Document = "";
@@ -140,7 +140,7 @@ namespace GDUploadExec
 
             // The log exists before the settings are read, so LoadAppSettings can log its warnings
             // using the default size.
-            this.log = new LOG("GDUploadExec.log", GDUploadExec.CLASSNAME, 1000);
+            this.log = new LOG("GDUploadExec.log", GDUploadExec.CLASSNAME, GDUploadMain.LOGSIZE_DEFAULT);
 
         }
 
@@ -190,7 +190,7 @@ namespace GDUploadExec
                 if (Utility.getLocalRegKeyValueInt(
                     "Software\\TELDANEX\\ScanSnap Manager", "LogLevel", 0) == 1)
                 {
-                    this.log.setLevel(3);
+                    this.log.setLevel(LOG.LOG_LEVEL_INFORMATION);
                 }
                 else
                 {
@@ -258,15 +258,15 @@ namespace GDUploadExec
                 this.ChunkSize = int.Parse(appSettings["ChunkSize"]);  //fixed value(not cooperation with GD)
                 // The accepted range is 256 to 102400 KiB, that is 256 KiB to 100 MiB per chunk. A
                 // value outside it, or one that is missing or not a number, falls back to 512.
-                if (ChunkSize < 256 || ChunkSize > 102400)
+                if (ChunkSize < GDUploadMain.CHUNKSIZE_MINIMUM || ChunkSize > GDUploadMain.CHUNKSIZE_MAXIMAM)
                 {
-                    this.ChunkSize = 512;
+                    this.ChunkSize = GDUploadMain.CHUNKSIZE_DEFAULT;
                     this.log.writeWarning("Chunksize is unexpected value");
                 }
             }
             catch
             {
-                this.ChunkSize = 512;
+                this.ChunkSize = GDUploadMain.CHUNKSIZE_DEFAULT;
                 this.log.writeWarning("can not get chunksize");
             }
 
@@ -276,7 +276,7 @@ namespace GDUploadExec
             }
             catch
             {
-                this.logsize = 1000;
+                this.logsize = GDUploadMain.LOGSIZE_DEFAULT;
                 this.log.writeWarning("can not get logsize");
             }
 
@@ -286,7 +286,7 @@ namespace GDUploadExec
             }
             catch
             {
-                this.loglevel = 1;
+                this.loglevel = LOG.LOG_LEVEL_ERROR;
                 this.log.writeWarning("can not get loglevel");
             }
 
@@ -296,7 +296,7 @@ namespace GDUploadExec
             }
             catch
             {
-                this.logintvl = 100;
+                this.logintvl = GDUploadMain.LOGINTVL_DEFAULT;
                 this.log.writeWarning("can not get logintvl");
             }
  
