@@ -152,7 +152,7 @@ namespace GDUploadExec
                 {
                     rc = GDUploadMain.CODE_ERROR_INTERNAL | GDUploadMain.CODE_SUB_INTERNAL_ETC;    // AppSeting error
                 }
-                log.writeError(((ConfigurationErrorsException)e).Message);
+                log.writeError(e.Message);
                 return rc;
             }
 

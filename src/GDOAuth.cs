@@ -734,8 +734,7 @@ namespace GDUploadExec
             if (errorCode == GDOAuth.ERROR_ALREADY_EXISTS)
             {
                 // メモリ内容をコピーして取得
-                Object temp = Marshal.PtrToStructure(access, typeof(GDOAuth.S2O_GDINF));
-                GDOAuth.S2O_GDINF SharedMem = (GDOAuth.S2O_GDINF)temp;
+                GDOAuth.S2O_GDINF SharedMem = (GDOAuth.S2O_GDINF)Marshal.PtrToStructure(access, typeof(GDOAuth.S2O_GDINF));
                 refreshToken = SharedMem.szRefreshToken;
             }
 
@@ -777,8 +776,7 @@ namespace GDUploadExec
             if (errorCode == GDOAuth.ERROR_ALREADY_EXISTS)
             {
                 // メモリ内容をコピーして取得
-                Object temp = Marshal.PtrToStructure(access, typeof(GDOAuth.S2O_GDINF));
-                GDOAuth.S2O_GDINF SharedMem = (GDOAuth.S2O_GDINF)temp;
+                GDOAuth.S2O_GDINF SharedMem = (GDOAuth.S2O_GDINF)Marshal.PtrToStructure(access, typeof(GDOAuth.S2O_GDINF));
 
                 // Null keeps the stored token and only marks sign-in as finished.
                 if (refreshToken != null)

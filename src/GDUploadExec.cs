@@ -218,8 +218,7 @@ namespace GDUploadExec
                 // The document counter is shown only when there is more than one file.
                 if (this.totalFileNumber > 1)
                 {
-                    string strWork = string.Format(this.form_Document, this.fileNumber, this.totalFileNumber);
-                    this.IDC_STATIC_40.Text = strWork;
+                    this.IDC_STATIC_40.Text = string.Format(this.form_Document, this.fileNumber, this.totalFileNumber);
                 }
                 // The maximum is total KiB plus one, so a total under 1 KiB still gives a positive
                 // range. Example: 3,000,000 bytes gives 2929 + 1 = 2930. Every place that sets the
@@ -673,9 +672,8 @@ namespace GDUploadExec
                 this.fileNumber++;
                 try
                 {
-                    string strWork = string.Format(this.form_Document,
+                    this.IDC_STATIC_40.Text = string.Format(this.form_Document,
                                   this.fileNumber, this.totalFileNumber);
-                    this.IDC_STATIC_40.Text = strWork;
                     // baseFileSize has not yet been increased, so the current row's size is added
                     // to it by hand for this label.
                     this.IDC_STATIC_50.Text = string.Format(this.form_Filesize + " " + this.form_MB,
@@ -734,7 +732,7 @@ namespace GDUploadExec
             // Nothing is pending only after the last row has been removed and no further row was
             // started.
             if (Finished()){
-                if (this.uploadStatus == (int)UPLOAD_DOING)
+                if (this.uploadStatus == UPLOAD_DOING)
                 {
                     // If the box is checked, the run exits at once with 0. Otherwise the window
                     // stays open with only Close enabled.
@@ -758,12 +756,12 @@ namespace GDUploadExec
                         }
                         IDC_STATIC_10.Text = this.form_11;
 
-                        this.uploadStatus = (int)UPLOAD_DONE;
+                        this.uploadStatus = UPLOAD_DONE;
 
                     }
                     else
                     {
-                        this.uploadStatus = (int)UPLOAD_DONE;
+                        this.uploadStatus = UPLOAD_DONE;
                         this.rtn = 0;
                         Application.Exit();
                         return;
@@ -786,7 +784,7 @@ namespace GDUploadExec
             {
                 // The status is set before cancelling, so that OnDone and FormClosing see the
                 // cancelled state.
-                this.uploadStatus = (int)UPLOAD_CANCELED;
+                this.uploadStatus = UPLOAD_CANCELED;
 
                 ID_CANCEL.Enabled = false;
                 CancelProcessingQueue();
@@ -864,7 +862,7 @@ namespace GDUploadExec
                 // Settings are saved here only on a clean finish. That covers both the Close
                 // button, which sets rtn to 0 first, and the automatic exit when the checkbox is
                 // set.
-                if (this.uploadStatus == (int)UPLOAD_DONE && rtn == 0)
+                if (this.uploadStatus == UPLOAD_DONE && rtn == 0)
                 {
                     try
                     {
@@ -906,8 +904,7 @@ namespace GDUploadExec
                 }
             }
             // The separator follows the current culture. D2 keeps leading zeros, e.g. "3.05".
-            string strShowSize = string.Format(MB_FORMAT, (intFileSize), System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator, intAfterDecimalPoint);    //for perfomance
-            return strShowSize;
+            return string.Format(MB_FORMAT, intFileSize, System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator, intAfterDecimalPoint);    //for perfomance
         }
  
         private void writeErrorFile(string filepath) 
