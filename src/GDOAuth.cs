@@ -694,9 +694,9 @@ namespace GDUploadExec
         /// </summary>
         private void ClearCache()
         {
-            const int INTERNET_OPTION_END_BROWSER_SESSION = 3;      // IEを完全に終了する設定指定
+            const int INTERNET_SUPPRESS_COOKIE_PERSIST = 3;      // Cookieを永続化しない設定指定
 
-            int st = INTERNET_OPTION_END_BROWSER_SESSION;
+            int st = INTERNET_SUPPRESS_COOKIE_PERSIST;
             unsafe
             {
                 int* lpOptionBuf = &st;
